@@ -10,6 +10,7 @@ public static class ServiceExtenstion
     {
         // Singletons für System-Services
         services.AddSingleton<FileSystemService>();
+        services.AddSingleton<CommandLineService>();
 
         services.AddSingleton<ConfigurationMergerService>();
 

@@ -1,0 +1,8 @@
+namespace App.Core.Enums;
+
+public enum GroupStateEnum
+{
+    Off,
+    On,
+    Auto
+}

@@ -1,0 +1,6 @@
+namespace App.Core.Exceptions;
+
+public class EnvironmentVariableNotSetException(string name)
+    : Exception($"Environment variable {name} is not set")
+{
+}
