@@ -83,7 +83,7 @@ namespace App.Service.Proxy
 
         public async Task<App.Model.Config.VersionModel> GetLatestVersion()
         {
-            string versionUrl = "https://proxy.example/release/version.json";
+            string versionUrl = Environment.GetEnvironmentVariable("LATEST_VERSION_URL") ?? "https://proxy.example/release/version.json";
             var proxyResponse = await _httpClient.GetAsync(versionUrl);
             string? jsonOut = await proxyResponse.Content.ReadAsStringAsync();
             if (jsonOut == null)
@@ -264,6 +264,7 @@ namespace App.Service.Proxy
         public async Task<App.Model.Response.ProxyResponse?> Handle(HttpRequest request)
         {
             Request = request;
+            Init(_configFilePath);
             Host = null;
             LocalHost = string.Empty;
             RemoteHost = string.Empty;
