@@ -659,12 +659,12 @@ namespace App.Service.Proxy
             {
                 case "INJECT":
                     string path = requestedPath.ToString();
-                    if (this.Host?.Host.EndsWith('/') ?? false)
+                    if (this.Params.Url.EndsWith('/'))
                     {
                         path = path.Substring(1, path.Length-1);
                     }
 
-                    path = this.Host?.Host + path;
+                    path = this.Params.Url + path;
 
                     response = await this.MakeRealRequest(path, theOverride.GroupName);
 
