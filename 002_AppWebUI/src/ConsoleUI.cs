@@ -352,6 +352,7 @@ public class ConsoleUI : IDisposable
     private void ToggleAppsOutput()
     {
         _appsShowingOutput = !_appsShowingOutput;
+        UpdateAppOutputTab();
         UpdateAppsLayout();
     }
     
