@@ -1123,8 +1123,9 @@ public class ConsoleUI : IDisposable
         };
         
         container.Add(headerLabel, currentVersionLabel, latestVersionLabel, statusLabel, urlLabel, keyLabel);
+        headerLabel.CanFocus = true;
         
-        container.KeyPress += (args) =>
+        headerLabel.KeyPress += (args) =>
         {
             switch (args.KeyEvent.Key)
             {
