@@ -51,7 +51,7 @@ public class AppsTests
     }
 
     [Fact]
-    public void StopEndsTheProcessTreeAndTheAutoGroupWithIt()
+    public async Task StopEndsTheProcessTreeAndTheAutoGroupWithIt()
     {
         using var environment = new ProxyTestEnvironment(string.Format(Yaml, "'-c \"sleep 300; true\"'"));
         var (config, launcher, taskManager, appService) = Start(environment);
@@ -64,7 +64,7 @@ public class AppsTests
         Assert.True(config.Groups[0].Enabled);
         Assert.False(config.Groups[1].Enabled);
 
-        Assert.True(Task.Run(() => taskManager.StopApp(launcher, config.Apps[0].Name)).Wait(5000));
+        await Task.Run(() => taskManager.StopApp(launcher, config.Apps[0].Name)).WaitAsync(TimeSpan.FromSeconds(5));
 
         Assert.False(appService.GetRunningApps(config.Apps)[0].Launchers[0].IsRunning);
         Assert.True(SpinWait.SpinUntil(() => !File.Exists($"/proc/{childId}/stat") || File.ReadAllText($"/proc/{childId}/stat").Contains(") Z "), 5000));

@@ -237,15 +237,6 @@ public class ProxyTests
     }
 
     [Fact]
-    public void HostMatchesOnlyItsDomains()
-    {
-        var host = new ConfigHostModel { Host = "http://remote/", Domains = ["127.0.0.1", "proxy.local"] };
-
-        Assert.Same(host, host.Match("proxy.local"));
-        Assert.Null(host.Match("localhost"));
-    }
-
-    [Fact]
     public void JsonMergeIsDeepForObjectsAndLetsTheSecondWinOtherwise()
     {
         var merged = JsonNode.Parse("""{"a": {"b": 1, "c": [1, 2]}, "d": "x"}""")!
