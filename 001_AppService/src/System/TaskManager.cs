@@ -4,7 +4,7 @@ using App.Model.Config;
 
 namespace App.Service.System;
 
-public record AppOutputEntry(DateTime Timestamp, string Output);
+public record AppOutputEntry(string Output);
 
 public class TaskManager
 {
@@ -82,7 +82,7 @@ public class TaskManager
         {
             if (line != null)
             {
-                Output.Enqueue(new AppOutputEntry(DateTime.Now, line));
+                Output.Enqueue(new AppOutputEntry(line));
             }
         }
     }
