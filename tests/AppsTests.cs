@@ -71,4 +71,14 @@ public class AppsTests
         Assert.False(config.Groups[0].Enabled);
         Assert.Equal(GroupStateEnum.Auto, config.Groups[0].State);
     }
+
+    [Fact]
+    public void AppWithoutRelatedGroupLeavesUnnamedGroupsAlone()
+    {
+        using var environment = new ProxyTestEnvironment(string.Format(Yaml, "'-c \"sleep 300\"'").Replace("relatedGroup: auto-group", "relatedGroup:"));
+        var (config, launcher, taskManager, _) = Start(environment);
+
+        Assert.False(config.Groups[0].Enabled);
+        taskManager.StopApp(launcher, config.Apps[0].Name);
+    }
 }

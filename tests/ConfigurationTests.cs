@@ -60,6 +60,16 @@ public class ConfigurationTests
         var reloaded = environment.CreateProxyService().GetConfig();
         Assert.Equal(GroupStateEnum.Off, reloaded.Groups[0].State);
         Assert.Equal("Mocks", reloaded.Groups[0].Name);
+
+        const string hostWithOverridesWithoutIds = "  hosts:\n    - host: http://127.0.0.1:9/\n      domains: [127.0.0.1]\n      overrides:\n        - { method: GET, path: /a }\n        - { method: GET, path: /b }\n";
+        using var hostEnvironment = new ProxyTestEnvironment(string.Format(BaseYaml, "http://127.0.0.1:9/").Replace("groups:", hostWithOverridesWithoutIds + "groups:"));
+        var hostService = hostEnvironment.CreateProxyService();
+        var hostConfig = hostService.GetConfig();
+        hostConfig.Groups[0].State = GroupStateEnum.Off;
+
+        await hostService.Save(hostConfig);
+
+        Assert.Equal("groups:\n- id: mocks\n  state: 0\n", File.ReadAllText(hostEnvironment.DataPath("configuration.local.yml")));
     }
 
     [Fact]

@@ -61,6 +61,17 @@ public class ProxyTests
         Assert.Equal("value", seen.GetProperty("headers").GetProperty("X-Custom").GetString());
         Assert.StartsWith("application/json", seen.GetProperty("headers").GetProperty("Content-Type").GetString());
         Assert.Equal("{\"name\":\"item\"}", seen.GetProperty("body").GetString());
+
+        var form = new MultipartFormDataContent { { new StringContent("my title"), "title" }, { new ByteArrayContent("file a"u8.ToArray()), "upload", "a.txt" } };
+        var formRequest = ProxyTestEnvironment.Request("POST", "/upload");
+        formRequest.ContentType = form.Headers.ContentType!.ToString();
+        formRequest.Body = await form.ReadAsStreamAsync();
+
+        var formBody = Json((await environment.CreateProxyService().Handle(formRequest))!).GetProperty("body").GetString()!;
+
+        Assert.Contains("name=title", formBody);
+        Assert.Contains("my title", formBody);
+        Assert.Contains("name=upload; filename=a.txt", formBody);
     }
 
     [Fact]
@@ -78,6 +89,8 @@ public class ProxyTests
                       path: /shared
                       type: CONTENT
                       value: from host
+                - host: {hostTarget.Url.TrimEnd('/')}
+                  domains: [127.0.0.2]
             """;
         var overrides = "\n  - id: g\n    method: GET\n    path: /shared\n    type: CONTENT\n    value: global";
         using var environment = new ProxyTestEnvironment(Config(defaultTarget.Url, overrides, hosts));
@@ -86,10 +99,12 @@ public class ProxyTests
         var forwarded = Json(await Send(environment, "GET", "/api?back=http://127.0.0.1:5000/x", "127.0.0.1"));
         var overridden = await Send(environment, "GET", "/shared", "127.0.0.1");
         var otherHost = await Send(environment, "GET", "/shared");
+        var hostWithoutSlash = Json(await Send(environment, "GET", "/api", "127.0.0.2"));
 
         Assert.Equal($"/api?back=http://{remoteHost}/x", Uri.UnescapeDataString(forwarded.GetProperty("path").GetString()!));
         Assert.Equal("from host", overridden.GetContent());
         Assert.Equal("global", otherHost.GetContent());
+        Assert.Equal("/api", hostWithoutSlash.GetProperty("path").GetString());
     }
 
     [Fact]
@@ -202,9 +217,11 @@ public class ProxyTests
                   - { type: body-start, value: "[bs]" }
                   - { type: body-end, value: "[be]" }
                   - { type: end, value: "[e]" }
+                  - { type: HEADER, value: "X-Extra: 1" }
             """, "/page", target);
 
         Assert.Equal("[s]<html><head>[hs]<title>t</title>[he]</head><body>[bs]<a href=\"/x\">x</a>[be]</body></html>[e]", response.GetContent());
+        Assert.Equal(["1"], response.Headers["X-Extra"]);
     }
 
     [Fact]

@@ -541,6 +541,10 @@ public class ConsoleUI : IDisposable
                     textView.MoveEnd();
                 }
             }
+            else
+            {
+                AppendLine(message);
+            }
         });
     }
 

@@ -279,7 +279,10 @@ public class ReflectionMergerService
         var baseFirstId = idProperty.GetValue(baseList[0])?.ToString();
         var changedFirstId = idProperty.GetValue(changedList[0])?.ToString();
 
-        return baseFirstId == changedFirstId;
+        var hasUniqueIds = new[] { baseList, changedList }.All(list =>
+            list.Select(x => idProperty.GetValue(x)?.ToString()).Distinct().Count() == list.Count);
+
+        return baseFirstId == changedFirstId && hasUniqueIds;
     }
 
     private List<Dictionary<string, object>>? GenerateCollectionDiffById(List<object> baseList,

@@ -274,7 +274,7 @@ namespace App.Service.Proxy
 
             if (host != null)
             {
-                Params.Url = host.Host;
+                Params.Url = host.Host.EndsWith("/") ? host.Host : host.Host + "/";
                 response.RemoteHost = host.Host.Replace("https://", "").Replace("http://", "");
                 if (response.RemoteHost.EndsWith("/"))
                 {
@@ -445,14 +445,22 @@ namespace App.Service.Proxy
             if (Request?.Form?.Files != null)
             {
                 var requestContent = new MultipartFormDataContent();
+                foreach (var field in Request.Form)
+                {
+                    foreach (var fieldValue in field.Value)
+                    {
+                        requestContent.Add(new StringContent(fieldValue ?? string.Empty), field.Key);
+                    }
+                }
+
                 foreach (var formFile in Request.Form.Files)
                 {
                     if (formFile.Length > 0)
                     {
                         var stream = formFile.OpenReadStream();
                         var streamContent = new StreamContent(stream);
-                        streamContent.Headers.ContentType = new MediaTypeHeaderValue(formFile.ContentType);
-                        requestContent.Add(streamContent, "file", formFile.FileName);
+                        streamContent.Headers.ContentType = MediaTypeHeaderValue.TryParse(formFile.ContentType, out var mediaType) ? mediaType : null;
+                        requestContent.Add(streamContent, formFile.Name, formFile.FileName);
                     }
                 }
 
@@ -733,6 +741,8 @@ namespace App.Service.Proxy
                             case "end":
                                 before = response.GetContent();
                                 break;
+                            default:
+                                continue;
                         }
 
                         response.SetContent(before + data.Value + after);
@@ -922,7 +932,7 @@ namespace App.Service.Proxy
                 return (groupName, null);
             }
             
-            var relatedApp = Config.Apps.FirstOrDefault(a => a.RelatedGroup == group.Id || a.RelatedGroup == group.Name);
+            var relatedApp = Config.Apps.FirstOrDefault(a => a.RelatedGroup != null && (a.RelatedGroup == group.Id || a.RelatedGroup == group.Name));
             return (group.Name ?? group.Id, relatedApp?.Name);
         }
 
@@ -1340,7 +1350,7 @@ namespace App.Service.Proxy
                 configDir = Path.GetDirectoryName(userConfigPath) ?? Directory.GetCurrentDirectory();
             }
             
-            var backupFilePath = Path.Combine(configDir, backupFileName);
+            var backupFilePath = Path.Combine(configDir, Path.GetFileName(backupFileName));
             
             if (!File.Exists(backupFilePath))
             {

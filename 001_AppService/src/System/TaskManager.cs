@@ -69,7 +69,7 @@ public class TaskManager
     private void SetGroupActive(string appName, bool active)
     {
         var relatedGroup = _config?.Apps.FirstOrDefault(a => a.Name == appName)?.RelatedGroup;
-        var group = _config?.Groups.FirstOrDefault(g => g.Id == relatedGroup || g.Name == relatedGroup);
+        var group = _config?.Groups.FirstOrDefault(g => relatedGroup != null && (g.Id == relatedGroup || g.Name == relatedGroup));
         if (group != null)
         {
             GroupTrackingService.SetActive(group.Id, active);
