@@ -910,12 +910,12 @@ namespace App.Service.Proxy
 
             var start = exception.Message.IndexOf("(") + 1;
             var end = exception.Message.IndexOf(")", start);
-            string group = exception.Message[start..end];
+            string address = exception.Message[start..end];
 
             var (groupNameFound, appName) = FindGroupAndAppByGroupName(groupName);
 
-            WebSocketService.EmitApplicationUnavailable(groupNameFound, appName, group);
-            string title = appName ?? groupNameFound ?? group;
+            WebSocketService.EmitApplicationUnavailable(groupNameFound, appName, address);
+            string title = appName ?? groupNameFound ?? address;
             throw new Exception($"App {title} not working");
         }
         

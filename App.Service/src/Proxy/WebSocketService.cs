@@ -33,14 +33,14 @@ public class WebSocketService : WebSocketServiceBase
         }
     }
 
-    public static void EmitApplicationUnavailable(string? groupName, string? appName, string group)
+    public static void EmitApplicationUnavailable(string? groupName, string? appName, string address)
     {
         var message = new WebSocketService().Serialize(new
         {
             Type = "applicationUnavailable",
             GroupName = groupName,
             AppName = appName,
-            Address = group
+            Address = address
         });
         var bytes = Encoding.UTF8.GetBytes(message);
 
